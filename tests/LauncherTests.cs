@@ -11,6 +11,7 @@ using Xunit;
 public class LauncherTests : IDisposable
 {
    const string Exe = "Glassbook365 Terminal.exe";
+   static readonly string StandIn = FindStandIn(AppContext.BaseDirectory);
    readonly string root = Directory.CreateTempSubdirectory("glassbook").FullName;
    string Data { get { return Path.Combine(root, "data"); } }
    string State { get { return File.ReadAllText(Path.Combine(Data, "app", "state.json")); } }
@@ -24,16 +25,19 @@ public class LauncherTests : IDisposable
 
    public void Dispose() { Directory.Delete(root, true); }
 
+   static string FindStandIn(string dir)
+   {
+      while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+      return Path.Combine(dir, "stubs", "app");
+   }
+
    // copies the stand-in app into versions/v, or into the folder given
    string Install(string v, string to = null)
    {
-      string app = AppContext.BaseDirectory;
-      while (!Directory.Exists(Path.Combine(app, "stubs"))) app = Path.GetDirectoryName(app);
-      app = Path.Combine(app, "stubs", "app");
       to = to ?? Path.Combine(root, "versions", v);
-      foreach (string f in Directory.GetFiles(app, "*", SearchOption.AllDirectories))
+      foreach (string f in Directory.GetFiles(StandIn, "*", SearchOption.AllDirectories))
       {
-         string t = Path.Combine(to, Path.GetRelativePath(app, f));
+         string t = Path.Combine(to, Path.GetRelativePath(StandIn, f));
          Directory.CreateDirectory(Path.GetDirectoryName(t));
          File.Copy(f, t);
       }
