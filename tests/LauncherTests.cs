@@ -14,7 +14,8 @@ public class LauncherTests : IDisposable
    static readonly string StandIn = FindStandIn(AppContext.BaseDirectory);
    readonly string root = Directory.CreateTempSubdirectory("glassbook").FullName;
    string Data { get { return Path.Combine(root, "data"); } }
-   string State { get { return File.ReadAllText(Path.Combine(Data, "app", "state.json")); } }
+   string StateFile { get { return Path.Combine(Data, "app", "state.json"); } }
+   string State { get { return File.ReadAllText(StateFile); } }
    string Log { get { return File.ReadAllText(Path.Combine(Data, "logs", "launcher.log")); } }
 
    public LauncherTests()
@@ -57,8 +58,8 @@ public class LauncherTests : IDisposable
 
    void SetState(string json)
    {
-      Directory.CreateDirectory(Path.Combine(Data, "app"));
-      File.WriteAllText(Path.Combine(Data, "app", "state.json"), json);
+      Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
+      File.WriteAllText(StateFile, json);
    }
 
    (int code, string output, string error) Run(params string[] args)
