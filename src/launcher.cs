@@ -268,7 +268,8 @@ internal static class Launcher
    }
 
    static string J(string v) { return v == null ? "null" : "\"" + v + "\""; }
-   static string Quote(string a) { return "\"" + a + "\""; }
+   // Backslashes before a quote or the end are doubled and a quote is escaped, so each argument arrives unchanged.
+   static string Quote(string a) { return "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""; }
    static string Join(List<string> a) { StringBuilder b = new StringBuilder(); foreach (string x in a) { if (b.Length > 0) b.Append(' '); b.Append(Quote(x)); } return b.ToString(); }
 
    static void Log(string m)

@@ -79,8 +79,8 @@ public class LauncherTests : IDisposable
    public void AppStartsThePickedVersionWithTheArgumentsUntouched()
    {
       Install("1.0.0");
-      var r = Run("a", "b c");
-      Assert.Equal((0, "{\"version\":\"1.0.0\",\"args\":[\"a\",\"b c\"]}\n"), (r.code, r.output));
+      var r = Run("a", "b c", @"C:\dir\", "say \"hi\"");
+      Assert.Equal((0, @"{""version"":""1.0.0"",""args"":[""a"",""b c"",""C:\\dir\\"",""say \""hi\""""]}" + "\n"), (r.code, r.output));
    }
 
    [Fact]
