@@ -254,7 +254,7 @@ internal static class Launcher
    static void Write(State s)
    {
       Directory.CreateDirectory(Path.GetDirectoryName(StateFile));
-      string json = "{\"current\":" + J(s.Current) + ",\"previous\":" + J(s.Previous) + ",\"trying\":" + J(s.Trying) + ",\"tries\":" + s.Tries + ",\"failed\":" + J(s.Failed) + "}";
+      string json = "{\"current\":" + Json(s.Current) + ",\"previous\":" + Json(s.Previous) + ",\"trying\":" + Json(s.Trying) + ",\"tries\":" + s.Tries + ",\"failed\":" + Json(s.Failed) + "}";
       string tmp = StateFile + ".launcher.tmp";
       using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
       {
@@ -267,7 +267,7 @@ internal static class Launcher
       else File.Move(tmp, StateFile);
    }
 
-   static string J(string v) { return v == null ? "null" : "\"" + v + "\""; }
+   static string Json(string v) { return v == null ? "null" : "\"" + v + "\""; }
    // Backslashes before a quote or the end are doubled and a quote is escaped, so each argument arrives unchanged.
    static string Quote(string a) { return "\"" + Regex.Replace(Regex.Replace(a, @"(\\*)""", @"$1$1\"""), @"(\\+)\z", "$1$1") + "\""; }
    static string Join(List<string> a) { StringBuilder b = new StringBuilder(); foreach (string x in a) { if (b.Length > 0) b.Append(' '); b.Append(Quote(x)); } return b.ToString(); }
